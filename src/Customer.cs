@@ -36,19 +36,12 @@ namespace Evsalin.Client.Install.CustomActions
                                 string location = null;
                                 // Every argument that contains neither "Install" nor "show" is
                                 // joined with single spaces, so an install path split across
-                                // several arguments is put back together. A trailing space is
-                                // added only when a later argument exists, even if that argument
-                                // is skipped.
+                                // several arguments is put back together.
                                 for (int i = 0; i < args.Length; i++)
                                 {
                                     if (!(args[i].Contains("Install") || args[i].Contains("show")))
                                     {
-                                        location += args[i];
-                                        if (i < args.Length - 1)
-                                        {
-                                            location += " ";
-                                        }
-                                        
+                                        location = location == null ? args[i] : location + " " + args[i];
                                     }
                                 }
                                 Console.WriteLine("Installing " + location);
