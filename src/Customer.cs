@@ -144,7 +144,7 @@ namespace Evsalin.Client.Install.CustomActions
             {
                 foreach (string targetLocation in targetLocations)
                 {
-                    Trace.WriteLine("--EXT!!--->" + targetLocations);
+                    Trace.WriteLine("--EXT!!--->" + targetLocation);
                     // Null or empty registry values are skipped here rather than passed to
                     // Path.Combine.
                     if (!String.IsNullOrEmpty(targetLocation))
@@ -178,8 +178,8 @@ namespace Evsalin.Client.Install.CustomActions
         /// <param name="sourceLocations">Location(s) where we should delete the DLL from</param>
         private void DeleteDll(string[] sourceLocations)
         {
-            // Returns null when the Mozilla key is absent or any registry read fails. Callers
-            // treat null as no folders.
+            // Returns null when the Mozilla key is absent or cannot be read. Callers treat null
+            // as no folders.
             string pluginFullName = null;
             if (sourceLocations != null)
             {
@@ -217,10 +217,12 @@ namespace Evsalin.Client.Install.CustomActions
                 mozillaKey = Registry.LocalMachine.OpenSubKey("Software\\Mozilla");
                 if (mozillaKey != null)
                 {
-                    foreach (string foxSubKeyName in mozillaKey.GetSubKeyNames())
+                    // Each subkey is read under its own try, so one that cannot be opened or read
+                    // is traced and skipped, and the folders found under the others are kept.
+                    foreach (string foxSubKeyName in mozillaKey.GetSubKeyNames()) try
                     {
-                        // OpenSubKey can return null, for example when access is denied. The
-                        // exception that follows is caught below, and the whole list is then lost.
+                        // OpenSubKey can return null, for example when the subkey is gone. The
+                        // exception that follows skips this subkey only.
                         RegistryKey foxSubKey = mozillaKey.OpenSubKey(foxSubKeyName);
                         //Obtain the list of versions sub key.
                         foreach (string versionSubKeyName in foxSubKey.GetSubKeyNames())
@@ -232,6 +234,7 @@ namespace Evsalin.Client.Install.CustomActions
                                 // are read for a "Plugins" value.
                                 RegistryKey versionSubKey = foxSubKey.OpenSubKey(versionSubKeyName);
                                 object pluginPathValue = versionSubKey.GetValue("Plugins");
+                                versionSubKey.Close();
                                 if (pluginPathValue != null)
                                 {
                                     // The value is stored as returned by the registry. CopyTo into
@@ -240,11 +243,17 @@ namespace Evsalin.Client.Install.CustomActions
                                 }
                             }
                         }
+                        foxSubKey.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine(ex.StackTrace);
                     }
                     // This array is created only inside the branch for an existing key, so a
                     // missing key yields null rather than an empty array.
                     pluginPathDirectories = new string[pluginPathValues.Count];
                     pluginPathValues.CopyTo(pluginPathDirectories);
+                    mozillaKey.Close();
                     
                 }
                
