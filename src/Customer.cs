@@ -12,7 +12,7 @@ namespace Evsalin.Client.Install.CustomActions
     {
         static void Main(string[] args)
         {
-            bool showUninstall = false;
+            bool waitForEnter = false;
             try
             {  
                     Console.WriteLine("Starting");
@@ -26,7 +26,7 @@ namespace Evsalin.Client.Install.CustomActions
                             argsFound += s;
                             if (s.Contains("show"))
                             {
-                                showUninstall = true;
+                                waitForEnter = true;
                             }
                             // The match is case-sensitive, so "Uninstall" does not contain
                             // "Install" and reaches the else branch. An argument containing both
@@ -68,7 +68,7 @@ namespace Evsalin.Client.Install.CustomActions
             {
                 // Only an argument containing "show" makes the program wait for Enter, so an
                 // installer that runs it without that argument is never left waiting.
-                if (showUninstall)
+                if (waitForEnter)
                 {
                     Console.ReadLine();
                 }
