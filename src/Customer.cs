@@ -175,19 +175,19 @@ namespace Evsalin.Client.Install.CustomActions
         /// <summary>
         /// Delete our DLL from the specified source locations
         /// </summary>
-        /// <param name="sourceLocations">Location(s) where we should delete the DLL from</param>
-        private void DeleteDll(string[] sourceLocations)
+        /// <param name="targetLocations">Location(s) where we should delete the DLL from</param>
+        private void DeleteDll(string[] targetLocations)
         {
             // Returns null when the Mozilla key is absent or cannot be read. Callers treat null
             // as no folders.
             string pluginFullName = null;
-            if (sourceLocations != null)
+            if (targetLocations != null)
             {
-                foreach (string sourceLocation in sourceLocations)
+                foreach (string targetLocation in targetLocations)
                 {
                     // Entries are not checked for empty here. A null entry throws, and the
                     // exception ends the whole uninstall.
-                    pluginFullName = Path.Combine(sourceLocation, PLUGIN_FILENAME);
+                    pluginFullName = Path.Combine(targetLocation, PLUGIN_FILENAME);
                     // File.Delete does nothing when the file is absent, so uninstalling twice is
                     // harmless.
                     File.Delete(pluginFullName);
