@@ -178,9 +178,9 @@ namespace Evsalin.Client.Install.CustomActions
         /// <param name="targetLocations">Location(s) where we should delete the DLL from</param>
         private void DeleteDll(string[] targetLocations)
         {
-            // Returns null when the Mozilla key is absent or cannot be read. Callers treat null
-            // as no folders.
             string pluginFullName = null;
+            // GetMozillaPluginsPath returns null when the Mozilla key is absent or cannot be
+            // read. Callers treat null as no folders.
             if (targetLocations != null)
             {
                 foreach (string targetLocation in targetLocations)
