@@ -173,7 +173,7 @@ namespace Evsalin.Client.Install.CustomActions
         }
 
         /// <summary>
-        /// Delete our DLL from the specified source locations
+        /// Delete our DLL from the specified target locations
         /// </summary>
         /// <param name="targetLocations">Location(s) where we should delete the DLL from</param>
         private void DeleteDll(string[] targetLocations)
